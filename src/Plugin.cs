@@ -60,7 +60,7 @@ namespace ValheimQuickWarp {
 
     void OnDestroy() {
       PrefabManager.OnVanillaPrefabsAvailable -= RegisterPiece;
-      harmony?.UnpatchSelf();
+      harmony?.UnpatchAll(Guid);
       Instance = null;
     }
   }

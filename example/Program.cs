@@ -35,7 +35,7 @@ public static class Host {
     var vegvisir = Child(root, "Vegvisir_Eikthyr");
     var rune = Child(vegvisir, "vegvisir_runes");
     var quad = new[] { new Vector3(-0.6f, -0.5f, 0f), new Vector3(0.6f, -0.5f, 0f), new Vector3(0.6f, 0.5f, 0f), new Vector3(-0.6f, 0.5f, 0f) };
-    rune.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "runes", vertices = quad, triangles = new[] { 0, 1, 2, 0, 2, 3 } };
+    rune.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "runes", vertices = quad, triangles = new[] { 0, 1, 2, 2, 3, 0 } };
     rune.AddComponent<MeshRenderer>().sharedMaterial = new Material { name = "rune_glow" };
     return new[] { floor, vegvisir };
   }
@@ -47,13 +47,11 @@ public static class Host {
     return plugin;
   }
 
-  // Starts a world as host and makes the local player, standing at the origin.
+  // Starts a world as host with the local player standing at the origin; his network view comes
+  // first, so that each frame his ZDO follows him before the world's behaviours run.
   public static void World() {
     new ZDOMan();
     new ZRoutedRpc();
-    var scene = new GameObject("_NetScene");
-    scene.AddComponent<ZNet>().m_isServer = true;
-    scene.AddComponent<ZNetScene>();
     var body = new GameObject("Player") { layer = LayerMask.NameToLayer("character") };
     body.AddComponent<ZNetView>();
     body.AddComponent<Rigidbody>().interpolation = RigidbodyInterpolation.Interpolate;
@@ -62,6 +60,9 @@ public static class Host {
     capsule.radius = 0.4f;
     capsule.height = 1.8f;
     Player = Player.m_localPlayer = body.AddComponent<Player>();
+    var scene = new GameObject("_NetScene");
+    scene.AddComponent<ZNet>().m_isServer = true;
+    scene.AddComponent<ZNetScene>();
   }
 
   public static WarpPad Place(string name, Vector3 position, float tilt = 0f) {

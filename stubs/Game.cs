@@ -96,15 +96,12 @@ public sealed class ZNetPeer {
 
 public sealed class ZNet : MonoBehaviour {
   public static ZNet instance;
-  static long s_uid;
+  static readonly long s_uid = Random.Shared.NextInt64(1, long.MaxValue);
   public bool m_isServer;
   public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
   Vector3 m_referencePosition;
 
-  void Awake() {
-    instance = this;
-    s_uid = Random.Shared.NextInt64(1, long.MaxValue);
-  }
+  void Awake() { instance = this; }
 
   void OnDestroy() { instance = null; }
 

@@ -18,9 +18,9 @@ namespace Jotunn.Extensions {
 }
 
 namespace Jotunn.Utils {
-  public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod }
+  public enum CompatibilityLevel { EveryoneMustHaveMod }
 
-  public enum VersionStrictness { None, Patch }
+  public enum VersionStrictness { Patch }
 
   [AttributeUsage(AttributeTargets.Class)]
   public sealed class NetworkCompatibilityAttribute : Attribute {

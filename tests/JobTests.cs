@@ -93,6 +93,28 @@ public class JobTests {
     Assert.Throws<InvalidOperationException>(() => Host.Load(prefabs));
   }
 
+  [Theory]
+  [InlineData("thick")]
+  [InlineData("unreadable")]
+  [InlineData("two materials")]
+  [InlineData("named otherwise")]
+  public void OnlyAFlatReadableOneMaterialRuneMeshIsTaken(string fault) {
+    var prefabs = Host.Prefabs();
+    var rune = prefabs[1].GetComponentInChildren<MeshRenderer>();
+    var mesh = rune.GetComponent<MeshFilter>().sharedMesh;
+    if (fault == "thick") {
+      mesh.vertices = mesh.vertices.Append(new Vector3(0f, 0f, 0.2f)).ToArray();
+    } else if (fault == "unreadable") {
+      mesh.isReadable = false;
+    } else if (fault == "two materials") {
+      rune.sharedMaterials = new[] { rune.sharedMaterial, rune.sharedMaterial };
+    } else {
+      rune.name = "vegvisir_stone";
+    }
+    Host.Load(prefabs);
+    Assert.Equal(960, Runes<MeshFilter>().sharedMesh.vertices.Length);
+  }
+
   [Fact]
   public void EachWorldHasOneWarpService() {
     Start();

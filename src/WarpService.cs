@@ -60,7 +60,7 @@ namespace ValheimQuickWarp
             if (!scanActive) { scanning.Clear(); scanCursor = 0; scanActive = true; }
             // Returns false while the iteration is unfinished; the snapshot is replaced only once
             // complete, so Resolve never sees a partial list.
-            if (!world.GetAllZDOsWithPrefabIterative("qw_stone_floor_2x2", scanning, ref scanCursor)) return;
+            if (!world.GetAllZDOsWithPrefabIterative(Plugin.PrefabName, scanning, ref scanCursor)) return;
             snapshot.Clear(); snapshot.AddRange(scanning); snapshotReady = true; scanActive = false; nextScan = Time.time + 2f;
         }
 
@@ -80,18 +80,18 @@ namespace ValheimQuickWarp
             // Answers only when the character stands within 4 m of a valid tile of the expected
             // prefab; on failure no reply is sent and the client simply retries after its 1 s
             // throttle.
-            if (source == null || !source.IsValid() || source.GetPrefab() != "qw_stone_floor_2x2".GetStableHashCode() || character == null || Vector3.Distance(character.GetPosition(), source.GetPosition()) > 4f) return;
+            if (source == null || !source.IsValid() || source.GetPrefab() != Plugin.PrefabName.GetStableHashCode() || character == null || Vector3.Distance(character.GetPosition(), source.GetPosition()) > 4f) return;
             PairState state = Resolve(source, out ZDO target); router.InvokeRoutedRPC(sender, ReplyRpc, sourceId, target != null ? target.m_uid : ZDOID.None, (int)state, token);
         }
 
         private PairState Resolve(ZDO source, out ZDO target)
         {
-            target = null; string tag = source.GetString("qw_pair_tag", ""); if (tag.Length == 0) return PairState.NoTag;
+            target = null; string tag = source.GetString(Plugin.TagKey, ""); if (tag.Length == 0) return PairState.NoTag;
             if (!snapshotReady) return PairState.Updating;
             int count = 0; bool self = false;
             foreach (ZDO z in snapshot)
             {
-                if (z == null || !z.IsValid() || z.GetString("qw_pair_tag", "") != tag) continue;
+                if (z == null || !z.IsValid() || z.GetString(Plugin.TagKey, "") != tag) continue;
                 count++;
                 if (z.m_uid == source.m_uid) self = true; else target = z;
             }
@@ -101,7 +101,7 @@ namespace ValheimQuickWarp
             // Three or more tiles with one tag give no target, even if one of them is close.
             if (count > 2) { target = null; return PairState.Duplicate; }
             if (count < 2 || target == null) return PairState.Missing;
-            return Vector3.Distance(source.GetPosition(), target.GetPosition()) <= 30f ? PairState.Ready : PairState.TooFar;
+            return Vector3.Distance(source.GetPosition(), target.GetPosition()) <= Plugin.Range ? PairState.Ready : PairState.TooFar;
         }
 
         private void Reply(long sender, ZDOID sourceId, ZDOID targetId, int stateValue, int token)
@@ -116,7 +116,7 @@ namespace ValheimQuickWarp
             PairState state = (PairState)stateValue; if (state != PairState.Ready) { occupied.SetStatus(Status(state), false); return; }
             // The server checks against its snapshot, so the target must also be loaded here with
             // the same text, within 30 m and in a ready area before the move.
-            WarpPad target = WarpPad.Find(targetId); if (!target || target.GetText() != occupied.GetText() || Vector3.Distance(occupied.transform.position, target.transform.position) > 30f || !ZNetScene.instance.IsAreaReady(target.Center)) { occupied.SetStatus("Otoczenie celu nie jest jeszcze gotowe", false); return; }
+            WarpPad target = WarpPad.Find(targetId); if (!target || target.GetText() != occupied.GetText() || Vector3.Distance(occupied.transform.position, target.transform.position) > Plugin.Range || !ZNetScene.instance.IsAreaReady(target.Center)) { occupied.SetStatus("Otoczenie celu nie jest jeszcze gotowe", false); return; }
             if (!PrivateArea.CheckAccess(occupied.transform.position, 0f, false, false) || !PrivateArea.CheckAccess(target.transform.position, 0f, false, false)) { occupied.SetStatus("Brak dostępu do chronionej płyty", false); return; }
             Rigidbody body = p.GetComponent<Rigidbody>(); CapsuleCollider capsule = p.GetComponent<CapsuleCollider>();
             if (!body || !capsule || MaxAltitude == null || LastGround == null || ResetGround == null) { occupied.SetStatus("Nieobsługiwana fizyka gracza", false); return; }

@@ -33,7 +33,7 @@ namespace ValheimQuickWarp {
     }
 
     void RegisterPiece() {
-      var requirements = new PieceConfig {
+      var config = new PieceConfig {
         Name = "Kamień szybkiego przejścia",
         Description = "Wejdź na płytę, aby przejść do sparowanej płyty. Zasięg: 30 m. E: nazwa pary.",
         PieceTable = "Hammer",
@@ -41,7 +41,7 @@ namespace ValheimQuickWarp {
         CraftingStation = "piece_stonecutter",
         Requirements = new RequirementConfig[] { new RequirementConfig("Stone", 6, 0, true), new RequirementConfig("GreydwarfEye", 2, 0, true) }
       };
-      var piece = new CustomPiece(PrefabName, "stone_floor_2x2", requirements);
+      var piece = new CustomPiece(PrefabName, "stone_floor_2x2", config);
       piece.PiecePrefab.AddComponent<WarpPad>();
       RuneVisual.AddTo(piece.PiecePrefab);
       // Throws instead of staying silent, because every peer must have this piece, so a failed

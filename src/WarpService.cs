@@ -42,7 +42,7 @@ namespace ValheimQuickWarp
             if (blocked && !blocked.Contains(p, false)) blocked = null;
             if (!Eligible(p)) { occupied = null; return; }
             WarpPad found = null;
-            foreach (WarpPad m in WarpPad.Live) if (m && m.Contains(p, true)) { found = m; break; }
+            foreach (WarpPad pad in WarpPad.Live) if (pad && pad.Contains(p, true)) { found = pad; break; }
             if (found != occupied) { occupied = found; nextQuery = 0; }
             if (occupied == null || occupied == blocked || Time.time < cooldown || Time.time < nextQuery) return;
             nextQuery = Time.time + 1f;

@@ -1,4 +1,3 @@
-using BepInEx;
 using HarmonyLib;
 using System.Collections.Generic;
 using System.Reflection;

@@ -13,10 +13,6 @@ namespace Jotunn {
   }
 }
 
-namespace Jotunn.Extensions {
-  static class GameObjectExtensions { }
-}
-
 namespace Jotunn.Utils {
   public enum CompatibilityLevel { EveryoneMustHaveMod }
 

@@ -6,6 +6,7 @@ using Jotunn.Managers;
 using Jotunn.Utils;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using UnityEngine;
 
@@ -168,16 +169,17 @@ namespace ValheimQuickWarp {
             vertices[i] = new Vector3(point[axisA] / span * 1.55f, 0f, point[axisB] / span * 1.55f);
           }
           var sourceTriangles = original.triangles;
-          // Each triangle is copied once more with its winding reversed so the flattened mesh
-          // shows from both sides whatever the source facing was; the index count doubles.
+          // Each triangle is copied once more with its winding reversed, on a second copy of the
+          // vertices, so the flattened mesh shows from both sides whatever the source facing was
+          // and the two faces' normals do not cancel; the vertex and index counts double.
           var triangles = new int[sourceTriangles.Length * 2];
           Array.Copy(sourceTriangles, triangles, sourceTriangles.Length);
           for (int i = 0; i < sourceTriangles.Length; i += 3) {
-            triangles[sourceTriangles.Length + i] = sourceTriangles[i + 2];
-            triangles[sourceTriangles.Length + i + 1] = sourceTriangles[i + 1];
-            triangles[sourceTriangles.Length + i + 2] = sourceTriangles[i];
+            triangles[sourceTriangles.Length + i] = sourceTriangles[i + 2] + vertices.Length;
+            triangles[sourceTriangles.Length + i + 1] = sourceTriangles[i + 1] + vertices.Length;
+            triangles[sourceTriangles.Length + i + 2] = sourceTriangles[i] + vertices.Length;
           }
-          mesh = new Mesh { name = "qw_vanilla_runes", vertices = vertices, uv = original.uv, triangles = triangles };
+          mesh = new Mesh { name = "qw_vanilla_runes", vertices = vertices.Concat(vertices).ToArray(), uv = original.uv.Concat(original.uv).ToArray(), triangles = triangles };
           mesh.RecalculateNormals();
           mesh.RecalculateBounds();
           material = new Material(renderer.sharedMaterials[0]) { name = "qw_vanilla_rune_material" };

@@ -77,7 +77,7 @@ public class JobTests {
     Host.Load(Host.Prefabs());
     var mesh = Runes<MeshFilter>().sharedMesh;
     Assert.Equal(("qw_vanilla_runes", 1.55f, 0f), (mesh.name, mesh.bounds.size.x, mesh.bounds.size.y));
-    Assert.Equal(new[] { 0, 1, 2, 2, 3, 0, 2, 1, 0, 0, 3, 2 }, mesh.triangles);
+    Assert.Equal(new[] { 0, 1, 2, 2, 3, 0, 6, 5, 4, 4, 7, 6 }, mesh.triangles);
     Assert.Contains("Runy: wykorzystano płaski mesh", log.ToString());
     var prefabs = Host.Prefabs();
     Object.Destroy(prefabs[1]);
